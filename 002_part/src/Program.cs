@@ -208,7 +208,7 @@ if (mode == "extract")
 
 if (mode == "all")
 {
-    string gameDir = args[1], projectDir = args[2], outDir = args[3], repo = AppContext.BaseDirectory;
+    string gameDir = args[1], projectDir = args[2], outDir = Path.GetFullPath(args[3]), repo = AppContext.BaseDirectory;
     // (patch mode, script in the game files, replacement source or null)
     var jobs = new[]
     {

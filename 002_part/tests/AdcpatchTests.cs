@@ -11,9 +11,10 @@ public class AdcpatchTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    static (int Code, string Output) Run(params string[] args)
+    // Runs adcpatch in the test's folder.
+    (int Code, string Output) Run(params string[] args)
     {
-        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "adcpatch")) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "adcpatch")) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
         foreach (var arg in args) psi.ArgumentList.Add(arg);
         using var process = Process.Start(psi)!;
         var error = process.StandardError.ReadToEndAsync();
@@ -157,7 +158,7 @@ public class AdcpatchTests : IDisposable
         string game = Volume("game", "retail", ("PROJECTS/GT7SP/UI_KIT/UI_KIT.ADC", Script(UiKit)), ("PROJECTS/GT7SP/LIVERY2/LIVERY2.ADC", Script(Livery)),
             ("SCRIPTS/GT7SP/THUMBNAIL/THUMBNAIL.ADC", Script(Thumbnail)), ("PROJECTS/GT7SP/GALLERY/GALLERY.ADC", Script(Gallery)), ("SCRIPTS/GT7SP/GRIM/GRIM.ADC", Script(Grim)));
         string output = Path.Combine(dir, "out");
-        var (code, text) = Run("all", game, Path.Combine(dir, "update"), output);
+        var (code, text) = Run("all", game, Path.Combine(dir, "update"), "out");
         Assert.True(code == 0, text);
         Assert.Contains("5 of 5 scripts patched", text);
         Assert.Equal(Script(UiKit).Length, new FileInfo(Path.Combine(output, "UI_KIT.ADC")).Length);
