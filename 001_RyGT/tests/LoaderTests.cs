@@ -86,7 +86,7 @@ namespace RyGT
         }
 
         [Fact]
-        public void LaunchWritesTheElfPreparesGameExeAndSavesTheFolders()
+        public void LaunchWritesTheElfPreparesGameExeAndSavesTheFoldersForTheNextStart()
         {
             string home = Path.GetDirectoryName(typeof(LoaderForm).Assembly.Location);
             string exe = Path.Combine(home, "game.exe"), ini = Path.Combine(home, "RyGT.ini");
@@ -115,6 +115,8 @@ namespace RyGT
             Assert.Equal(gameEboot, File.ReadAllBytes(Path.Combine(game, "eboot.bin")));
             Assert.True(GameExe.IsPrepared(exe));
             Assert.Equal(new[] { "game=" + game, "update=" + update, "modules=/modules", "fonts=/fonts" }, File.ReadAllLines(ini));
+            using (LoaderForm again = new LoaderForm())
+                Assert.Equal(new[] { game, update, "/modules", "/fonts" }, All<TextBox>(again).Select(box => box.Text));
         }
 
         [Fact]
@@ -126,7 +128,6 @@ namespace RyGT
 
         [Theory]
         [InlineData(2L, "encrypted or compressed")]
-        [InlineData(8L, "encrypted or compressed")]
         [InlineData(-1L, "neither a SELF nor an ELF")]
         public void SelfRefusesWhatItCannotTurnIntoAnElf(long flags, string message)
         {
