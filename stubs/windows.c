@@ -10,8 +10,8 @@
 typedef struct Resource { uintptr_t type, name; uint16_t language; uint32_t size; uint8_t *data; struct Resource *next; } Resource;
 typedef struct { char path[4096]; Resource *list; } Module;
 
-/* UTF-16 to UTF-8 for the paths Mono hands the W exports, plus ".rsrc" when sidecar is set. */
-static void utf8(const uint16_t *in, char *out, size_t room, int sidecar) {
+/* UTF-16 to UTF-8 for the paths Mono hands the W exports. */
+static void utf8(const uint16_t *in, char *out, size_t room) {
     size_t n = 0;
     for (; *in && n + 8 < room; in++) {
         uint32_t c = *in;
@@ -21,7 +21,7 @@ static void utf8(const uint16_t *in, char *out, size_t room, int sidecar) {
         else if (c < 0x10000) { out[n++] = 0xE0 | c >> 12; out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
         else { out[n++] = 0xF0 | c >> 18; out[n++] = 0x80 | (c >> 12 & 0x3F); out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
     }
-    strcpy(out + n, sidecar ? ".rsrc" : "");
+    out[n] = 0;
 }
 
 static Resource **find(Module *m, uintptr_t type, uintptr_t name, uint16_t language) {
@@ -58,12 +58,11 @@ static void release(Module *m) {
 
 void *BeginUpdateResourceW(const uint16_t *file, int deleteExisting) {
     Module *m = calloc(1, sizeof(Module));
-    char exe[4096];
-    utf8(file, exe, sizeof exe, 0);
-    FILE *f = fopen(exe, "rb");
+    utf8(file, m->path, sizeof m->path - 5);
+    FILE *f = fopen(m->path, "rb");
     if (!f) { free(m); return NULL; }
     fclose(f);
-    utf8(file, m->path, sizeof m->path, 1);
+    strcat(m->path, ".rsrc");
     if (!deleteExisting) load(m);
     return m;
 }
