@@ -152,7 +152,7 @@ if (mode == "shaderprep")
         int copied = 0;
         for (int i = 0; i < extraCount; i++)
         {
-            string name = reader.ReadString();
+            string name = Path.GetFileName(reader.ReadString());
             var data = reader.ReadBytes(reader.ReadInt32());
             string dest = name.EndsWith(".else-scope-fix") ? Path.Combine(output, name) : Path.Combine(copyDir, name);
             if (!File.Exists(dest)) { File.WriteAllBytes(dest, data); copied++; }
@@ -175,7 +175,7 @@ if (mode == "shaderprep")
                 else
                 {
                     GameFiles.Extract(dirs, new[] { group.Key }, work);
-                    extracted = Path.Combine(work, group.Key.ToUpperInvariant().Replace('/', Path.DirectorySeparatorChar));
+                    extracted = Path.GetFullPath(Path.Combine(work, group.Key.ToUpperInvariant().Replace('/', Path.DirectorySeparatorChar)));
                 }
                 if (extracted == null || !File.Exists(extracted)) continue;
                 var data = File.ReadAllBytes(extracted);

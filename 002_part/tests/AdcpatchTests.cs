@@ -11,10 +11,13 @@ public class AdcpatchTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    // Runs adcpatch in the test's folder.
+    string? temp;
+
+    // Runs adcpatch in the test's folder, with its temporary files in temp when that is set.
     (int Code, string Output) Run(params string[] args)
     {
         var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "adcpatch")) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
+        if (temp != null) psi.Environment["TMPDIR"] = temp;
         foreach (var arg in args) psi.ArgumentList.Add(arg);
         using var process = Process.Start(psi)!;
         var error = process.StandardError.ReadToEndAsync();
@@ -103,6 +106,24 @@ public class AdcpatchTests : IDisposable
         Assert.False(File.Exists(Path.Combine(output, "CUSA03220-direct", "sea.meta")));
         Assert.Equal("decals", File.ReadAllText(Path.Combine(output, "CUSA03220.else-scope-fix")));
         Assert.Equal(Shader(0xAB)[..48], File.ReadAllBytes(Path.Combine(output, "CUSA03220-programs", "00000000000000ab.bin")));
+    }
+
+    [Fact]
+    public void ShaderPrepKeepsThePacksPathsInsideItsFolders()
+    {
+        temp = Directory.CreateDirectory(Path.Combine(dir, "TEMP")).FullName;
+        File.WriteAllText(Path.Combine(dir, "KEEP.BIN"), "keep");
+        string pack = Path.Combine(dir, "pack.bin"), output = Path.Combine(dir, "out");
+        using (var file = File.Create(pack))
+        {
+            file.Write("RYGTSHD2"u8);
+            using var writer = new BinaryWriter(new BrotliStream(file, CompressionLevel.Fastest));
+            writer.Write(1); writer.Write(0xABUL); writer.Write("../../keep.bin"); writer.Write(0L);
+            writer.Write(1); writer.Write("../../sky.meta"); writer.Write(3); writer.Write("sky"u8);
+        }
+        Run("shaderprep", Volume("game", "retail"), "", pack, output);
+        Assert.Equal("sky", File.ReadAllText(Path.Combine(output, "CUSA03220-direct", "sky.meta")));
+        Assert.Equal("keep", File.ReadAllText(Path.Combine(dir, "KEEP.BIN")));
     }
 
     const string UiKit = """
