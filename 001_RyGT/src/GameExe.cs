@@ -64,8 +64,7 @@ namespace RyGT
         {
             using (FileStream stream = new FileStream(exe, FileMode.Open, FileAccess.ReadWrite))
             {
-                long offset = SubsystemOffset(new BinaryReader(stream));
-                stream.Position = offset;
+                stream.Position = SubsystemOffset(new BinaryReader(stream));
                 // Written as two little-endian bytes, matching the PE field.
                 stream.Write(BitConverter.GetBytes(subsystem), 0, 2);
             }

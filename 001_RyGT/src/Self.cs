@@ -44,11 +44,11 @@ namespace RyGT
             // The ELF header follows the table directly. For example, 4 entries put it at 32 + 128
             // = 160.
             int ehOffset = 32 + entries * 32;
-            long elfEntry = (long)BitConverter.ToUInt64(data, ehOffset + 32);
+            long phOffset = (long)BitConverter.ToUInt64(data, ehOffset + 32);
             int phnum = BitConverter.ToUInt16(data, ehOffset + 56);
             // With e_phoff at 64, the program headers follow the 64-byte header, so both are
             // copied as one block. For example, phnum 5 gives 64 + 280 = 344 bytes.
-            if (elfEntry != 64)
+            if (phOffset != 64)
                 throw new Exception(name + ": unexpected ELF header layout.");
 
             int phTableEnd = 64 + phnum * 56;
@@ -68,7 +68,7 @@ namespace RyGT
 
             byte[] elf = new byte[elfLen];
             Array.Copy(data, ehOffset, elf, 0, phTableEnd);
-            long elfVaddr = (long)BitConverter.ToUInt64(data, 16);
+            long selfSize = (long)BitConverter.ToUInt64(data, 16);
             for (int index = 0; index < phdrs.Count; index++)
             {
                 long p_type = phdrs[index][0];
@@ -79,8 +79,8 @@ namespace RyGT
                 long[] segment;
                 if (segments.TryGetValue(index, out segment))
                     Array.Copy(data, segment[0], elf, p_offset, Math.Min(segment[1], p_filesz));
-                else if (p_type == 0x6FFFFF01 && elfVaddr + p_filesz <= data.Length)
-                    Array.Copy(data, elfVaddr, elf, p_offset, p_filesz);
+                else if (p_type == 0x6FFFFF01 && selfSize + p_filesz <= data.Length)
+                    Array.Copy(data, selfSize, elf, p_offset, p_filesz);
             }
             return elf;
         }
