@@ -29,7 +29,7 @@ internal static class GameFiles
                 continue;
             }
 
-            GTVolumePFS volume = null;
+            GTVolumePFS? volume = null;
             foreach (var keyset in KeysetStore.Default_Keysets)
             {
                 volume = GTVolumePFS.Load(keyset, indexPath, false, Endian.Little);

@@ -1,5 +1,3 @@
-using GTAdhocToolchain.Core;
-using GTAdhocToolchain.Disasm;
 using GTToolsSharp;
 using GTToolsSharp.BTree;
 using GTToolsSharp.Encryption;
@@ -80,7 +78,7 @@ internal static class GameShaders
         {
             if (!File.Exists(indexPath)) continue;
 
-            GTVolumePFS pfs = null;
+            GTVolumePFS? pfs = null;
             // The first key set that loads the index is used; if none does, the index is skipped.
             foreach (var keyset in KeysetStore.Default_Keysets)
             {

@@ -11,12 +11,12 @@ string mode = args[0];
 
 if (mode == "shaderindex")
 {
-    var dirs = new List<string>();
-    if (!string.IsNullOrEmpty(args[2])) dirs.Add(Path.Combine(args[2], "gt.idx"));
-    dirs.Add(Path.Combine(args[1], "gt.idx"));
+    var indexFiles = new List<string>();
+    if (!string.IsNullOrEmpty(args[2])) indexFiles.Add(Path.Combine(args[2], "gt.idx"));
+    indexFiles.Add(Path.Combine(args[1], "gt.idx"));
     var found = new Dictionary<ulong, string>();
     int files = 0;
-    GameShaders.ForEachFile(dirs, Path.Combine(Path.GetTempPath(), "rygt-shaderscan-" + Environment.ProcessId), (path, data) =>
+    GameShaders.ForEachFile(indexFiles, Path.Combine(Path.GetTempPath(), "rygt-shaderscan-" + Environment.ProcessId), (path, data) =>
     {
         if (++files % 2000 == 0) Console.WriteLine($"{files} files, {found.Count} programs");
         foreach (var (hash, ofs, size) in GameShaders.Find(data)) found.TryAdd(hash, $"{hash:x16}\t{path}\t{ofs}\t{size}");
@@ -28,9 +28,9 @@ if (mode == "shaderindex")
 
 if (mode == "shadercodes")
 {
-    var dirs = new List<string>();
-    if (!string.IsNullOrEmpty(args[2])) dirs.Add(Path.Combine(args[2], "gt.idx"));
-    dirs.Add(Path.Combine(args[1], "gt.idx"));
+    var indexFiles = new List<string>();
+    if (!string.IsNullOrEmpty(args[2])) indexFiles.Add(Path.Combine(args[2], "gt.idx"));
+    indexFiles.Add(Path.Combine(args[1], "gt.idx"));
     var wanted = File.ReadAllLines(args[4]).Where(l => l.Trim().Length > 0).Select(l => Convert.ToUInt64(l.Trim(), 16)).ToHashSet();
     var located = new Dictionary<ulong, (string Path, long Ofs, int Size)>();
     foreach (var line in File.ReadLines(args[3]))
@@ -46,7 +46,7 @@ if (mode == "shadercodes")
     {
         foreach (var group in located.GroupBy(kv => kv.Value.Path))
         {
-            GameFiles.Extract(dirs, new[] { group.Key }, tmp);
+            GameFiles.Extract(indexFiles, new[] { group.Key }, tmp);
             string rel = group.Key.ToUpperInvariant().Replace('/', Path.DirectorySeparatorChar);
             var extracted = Path.Combine(tmp, rel);
             if (!File.Exists(extracted)) continue;
@@ -160,9 +160,9 @@ if (mode == "shaderprep")
 
         string bundleDir = Path.Combine(output, "CUSA03220-programs");
         Directory.CreateDirectory(bundleDir);
-        var dirs = new List<string>();
-        if (!string.IsNullOrEmpty(projectDir)) dirs.Add(Path.Combine(projectDir, "gt.idx"));
-        dirs.Add(Path.Combine(gameDir, "gt.idx"));
+        var indexFiles = new List<string>();
+        if (!string.IsNullOrEmpty(projectDir)) indexFiles.Add(Path.Combine(projectDir, "gt.idx"));
+        indexFiles.Add(Path.Combine(gameDir, "gt.idx"));
         var work = Path.Combine(Path.GetTempPath(), "rygt-shaderprep-" + Environment.ProcessId);
         int bundled = 0;
         try
@@ -174,7 +174,7 @@ if (mode == "shaderprep")
                     extracted = new[] { projectDir, gameDir }.Where(d => !string.IsNullOrEmpty(d)).Select(d => Path.Combine(d, "eboot.bin")).FirstOrDefault(File.Exists);
                 else
                 {
-                    GameFiles.Extract(dirs, new[] { group.Key }, work);
+                    GameFiles.Extract(indexFiles, new[] { group.Key }, work);
                     extracted = Path.GetFullPath(Path.Combine(work, group.Key.ToUpperInvariant().Replace('/', Path.DirectorySeparatorChar)));
                 }
                 if (extracted == null || !File.Exists(extracted)) continue;
@@ -198,32 +198,32 @@ if (mode == "shaderprep")
 
 if (mode == "extract")
 {
-    var dirs = new List<string>();
-    if (!string.IsNullOrEmpty(args[2])) dirs.Add(Path.Combine(args[2], "gt.idx"));
-    dirs.Add(Path.Combine(args[1], "gt.idx"));
-    var found = GameFiles.Extract(dirs, args.Skip(4), args[3]);
+    var indexFiles = new List<string>();
+    if (!string.IsNullOrEmpty(args[2])) indexFiles.Add(Path.Combine(args[2], "gt.idx"));
+    indexFiles.Add(Path.Combine(args[1], "gt.idx"));
+    var found = GameFiles.Extract(indexFiles, args.Skip(4), args[3]);
     Console.WriteLine($"{found.Count} of {args.Length - 4} extracted");
     return 0;
 }
 
 if (mode == "all")
 {
-    string gameDir = args[1], projectDir = args[2], outDir = Path.GetFullPath(args[3]), repo = AppContext.BaseDirectory;
+    string gameDir = args[1], projectDir = args[2], outDir = Path.GetFullPath(args[3]), appDir = AppContext.BaseDirectory;
     // (patch mode, script in the game files, replacement source or null)
     var jobs = new[]
     {
-        (Patch: "uikit", File: "PROJECTS/GT7SP/UI_KIT/UI_KIT.ADC", Out: "openGrim.ad"),
-        (Patch: "livery2", File: "PROJECTS/GT7SP/LIVERY2/LIVERY2.ADC", Out: (string?)null),
-        (Patch: "thumbnail", File: "SCRIPTS/GT7SP/THUMBNAIL/THUMBNAIL.ADC", Out: (string?)null),
-        (Patch: "gallery", File: "PROJECTS/GT7SP/GALLERY/GALLERY.ADC", Out: (string?)null),
-        (Patch: "grim", File: "SCRIPTS/GT7SP/GRIM/GRIM.ADC", Out: "grim.ad"),
+        (Patch: "uikit", File: "PROJECTS/GT7SP/UI_KIT/UI_KIT.ADC", Source: "openGrim.ad"),
+        (Patch: "livery2", File: "PROJECTS/GT7SP/LIVERY2/LIVERY2.ADC", Source: null),
+        (Patch: "thumbnail", File: "SCRIPTS/GT7SP/THUMBNAIL/THUMBNAIL.ADC", Source: null),
+        (Patch: "gallery", File: "PROJECTS/GT7SP/GALLERY/GALLERY.ADC", Source: null),
+        (Patch: "grim", File: "SCRIPTS/GT7SP/GRIM/GRIM.ADC", Source: "grim.ad"),
     };
     string work = Path.Combine(Path.GetTempPath(), "rygt-scripts-" + Environment.ProcessId);
     Directory.CreateDirectory(work);
-    var dirs = new List<string>();
-    if (!string.IsNullOrEmpty(projectDir)) dirs.Add(Path.Combine(projectDir, "gt.idx"));
-    dirs.Add(Path.Combine(gameDir, "gt.idx"));
-    var found = GameFiles.Extract(dirs, jobs.Select(j => j.File), work);
+    var indexFiles = new List<string>();
+    if (!string.IsNullOrEmpty(projectDir)) indexFiles.Add(Path.Combine(projectDir, "gt.idx"));
+    indexFiles.Add(Path.Combine(gameDir, "gt.idx"));
+    var found = GameFiles.Extract(indexFiles, jobs.Select(j => j.File), work);
     Directory.CreateDirectory(outDir);
     int done = 0;
     foreach (var job in jobs)
@@ -239,8 +239,8 @@ if (mode == "all")
         psi.ArgumentList.Add(job.Patch);
         psi.ArgumentList.Add(file);
         psi.ArgumentList.Add(output);
-        psi.WorkingDirectory = repo;
-        if (job.Out != null) psi.ArgumentList.Add(job.Out);
+        psi.WorkingDirectory = appDir;
+        if (job.Source != null) psi.ArgumentList.Add(job.Source);
         using var child = System.Diagnostics.Process.Start(psi)!;
         child.WaitForExit();
         if (child.ExitCode == 0 && File.Exists(output))
@@ -271,14 +271,14 @@ if (mode == "uikit")
     var file = Read(args[1], out var map);
     var ours = Compile(args[3]);
     var progressRoot = Subs(file.TopLevelFrame.Instructions)
-        .Where(x => x.Item3.Name?.Name == "openGrim" && x.Item3 is InsMethodDefine)
+        .Where(x => x.Sub.Name?.Name == "openGrim" && x.Sub is InsMethodDefine)
         .ToList();
     if (progressRoot.Count != 1) throw new Exception($"found {progressRoot.Count} openGrim methods");
     var rootMethods = progressRoot[0].Ins;
-    var modules = ours.Instructions.Any(x => x is InsModuleDefine)
-        ? Subs(ours.Instructions).Where(x => x.Item3 is InsMethodDefine).Select(x => x.Item3).ToList()
+    var replacements = ours.Instructions.Any(x => x is InsModuleDefine)
+        ? Subs(ours.Instructions).Where(x => x.Sub is InsMethodDefine).Select(x => x.Sub).ToList()
         : new List<SubroutineBase>();
-    foreach (var replacement in modules)
+    foreach (var replacement in replacements)
     {
         int i = rootMethods.FindIndex(x => x is InsMethodDefine m && m.Name?.Name == replacement.Name.Name);
         if (i < 0) throw new Exception("ProgressRoot has no method " + replacement.Name.Name);
@@ -399,7 +399,7 @@ if (mode == "grim")
         })
     {
         var replacement = Subs(compiled.Instructions)
-            .Select(x => x.Item3).Single(x => x is InsFunctionDefine d && d.Name.Name == name);
+            .Select(x => x.Sub).Single(x => x is InsFunctionDefine d && d.Name.Name == name);
         int m = original.FindIndex(x => x is InsModuleDefine d && d.Path[^1].Name == module);
         int i = m < 0 ? -1 : original.FindIndex(m, x => x is InsFunctionDefine d && d.Name.Name == name);
         if (i < 0) throw new Exception($"{module}.{name} not found");
@@ -414,7 +414,7 @@ if (mode == "grim")
         int m = original.FindIndex(x => x is InsModuleDefine d && d.Path[^1].Name == module);
         int end = original.FindIndex(m + 1, x => x is InsModuleDefine);
         if (end < 0) end = original.Count;
-        foreach (var f in Subs(original.GetRange(m, end - m)).ToList().Select(x => x.Item3))
+        foreach (var f in Subs(original.GetRange(m, end - m)).ToList().Select(x => x.Sub))
             asserts += RemoveDebug(f.CodeFrame.Instructions);
     }
     Console.WriteLine("debug asserts/logs removed: " + asserts);
